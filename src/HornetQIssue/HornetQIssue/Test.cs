@@ -10,7 +10,7 @@ namespace HornetQIssue
 		static void Main(string[] args)
 		{
 			String msg = "";
-			String uri = "tcp://172.20.65.82:61613";
+			String uri = System.Configuration.ConfigurationSettings.AppSettings["server"];
 			String ackQueuename = "CommanderInbound";
 			bool didAck = false;
 			int messageCount = 0;
@@ -31,7 +31,7 @@ namespace HornetQIssue
 				Console.WriteLine("Creating producer");
 
 				IMessageProducer msgProducer = null;
-				msgProducer = session.CreateProducer(new Queue("/queue/" + ackQueuename));
+				msgProducer = session.CreateProducer(new Queue(ackQueuename));
 				
 				ITextMessage prodMsg = msgProducer.CreateTextMessage("message" + messageCount);
 
