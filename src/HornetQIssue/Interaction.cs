@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using Apache.NMS;
 using Apache.NMS.Stomp;
@@ -64,6 +65,7 @@ namespace HornetQIssue
             session = connection.CreateSession();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public virtual void Listener(IMessage message)
         {
             ITextMessage msg = message as ITextMessage;
@@ -108,6 +110,15 @@ namespace HornetQIssue
             }
             else
             {
+                // Message A may have come and set the signal already: Listener locks this too.
+                lock (this)
+                {
+                    this.waitForMessages = this.waitForMessages.Concat(waitForMessages).ToArray();
+                    if (this.waitForMessages.Length > 0)
+                    {
+                        signal.Reset();
+                    }
+                }
                 this.consumerB = session.CreateConsumer(new Queue(queueName));
                 consumerB.Listener += Listener;
             }

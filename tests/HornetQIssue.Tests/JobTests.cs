@@ -55,6 +55,7 @@ namespace HornetQIssue.Tests
             Assert.Contains("Trip #3\n", output);
             Assert.Equal(2, Regex.Matches(output, "Message A ID:.+\nMessage B ID:.+\n").Count);
             Assert.Equal(2, Regex.Matches(output, "RecieverA: Message A \\(ACKnowledged\\)\n").Count);
+            Assert.Equal(2, Regex.Matches(output, "RecieverA: Message B\n").Count);
             Assert.Equal(2, Regex.Matches(output, "RecieverB: Message B \\(ACKnowledged\\)\n").Count);
         }
 
