@@ -127,8 +127,7 @@ namespace HornetQIssue
         public string Send(string serverName, string queueName, string message)
         {
             Connect(serverName);
-            IMessageProducer requestProducer = null;
-            requestProducer = session.CreateProducer(new Queue(queueName));
+            IMessageProducer requestProducer = session.CreateProducer(new Queue(queueName));
             ITextMessage msg = requestProducer.CreateTextMessage(message);
             requestProducer.Send(msg, MsgDeliveryMode.Persistent, MsgPriority.Normal, TimeSpan.MinValue);
             return msg.NMSMessageId;

@@ -30,8 +30,7 @@ namespace HornetQIssue
 	
 				Console.WriteLine("Creating producer");
 
-				IMessageProducer msgProducer = null;
-				msgProducer = session.CreateProducer(new Queue(ackQueuename));
+				IMessageProducer msgProducer = session.CreateProducer(new Queue(ackQueuename));
 				
 				ITextMessage prodMsg = msgProducer.CreateTextMessage("message" + messageCount);
 
