@@ -12,7 +12,7 @@ namespace HornetQIssue
 			String msg = "";
 			String uri = System.Configuration.ConfigurationSettings.AppSettings["server"];
 			String ackQueuename = "CommanderInbound";
-			bool didAck = false;
+			bool awaitingAck = false;
 			int messageCount = 0;
 
 			while(true == true)
@@ -34,12 +34,12 @@ namespace HornetQIssue
 				
 				ITextMessage prodMsg = msgProducer.CreateTextMessage("message" + messageCount);
 
-				if (false == didAck)
+				if (false == awaitingAck)
 				{
 					Console.WriteLine("Sending message : " + prodMsg.Text);
 					msgProducer.Send(prodMsg);
 					msg = prodMsg.Text;
-					didAck = true;
+					awaitingAck = true;
 				}
 				
 
@@ -54,7 +54,7 @@ namespace HornetQIssue
 					Console.WriteLine("ACKing");
 					rxMsg.Acknowledge(); // Client Acknowlegment
 					messageCount++;
-					didAck = false;
+					awaitingAck = false;
 				}
 
 				msgProducer.Close();
